@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CallaVia.PrintService.Installer
+{
+    public static class NonBlockingConsole
+    {
+        private static BlockingCollection<string> m_Queue = new BlockingCollection<string>();
+
+        static NonBlockingConsole()
+        {
+            var thread = new Thread(
+              () =>
+              {
+                  while (true) {
+                      var line = m_Queue.Take();
+                      if (line == null) {
+                          Console.Clear();
+                      }
+                      else {
+                          Console.WriteLine(line);
+                      }
+                  }
+              });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        public static void WriteLine(string value)
+        {
+            m_Queue.Add(value);
+        }
+
+        public static void Clear()
+        {
+            m_Queue.Add(null);
+        }
+    }
+
+    class Program
+    {
+        public static string url = "https://cdn.printdownloads.example/downloads/printservice/latest.zip";
+        public static string printServiceName = "CallaVia.PrintService";
+
+        private static void startDownload(string url)
+        {
+            using (var client = new WebClient()) {
+                client.DownloadProgressChanged += client_DownloadProgressChanged;
+                client.DownloadFileAsync(new Uri(url), "latest.zip");
+            }
+        }
+        private static DateTime now = DateTime.Now.AddSeconds(-10);
+        private static Boolean Finished = false;
+
+        private static void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        {
+            double bytesIn = double.Parse(e.BytesReceived.ToString());
+            double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            double percentage = (bytesIn / totalBytes) * 100;
+
+            if (DateTime.Now > now.AddMilliseconds(2000)) {
+
+                NonBlockingConsole.Clear();
+                NonBlockingConsole.WriteLine("Downloading latest " + url +" ... " + Math.Round(percentage, 2) + "%");
+                now = DateTime.Now;
+
+            }
+
+            if (percentage >= 100) {
+                Finished = true;
+            }
+        }
+
+        private static async Task Install()
+        {
+            NonBlockingConsole.Clear();
+            NonBlockingConsole.WriteLine("Download finished, terminating running print service");
+            foreach (var process in Process.GetProcessesByName(printServiceName))
+            {
+                process.Kill();
+            }
+            int tries = 0;
+            while (true)
+            {
+                try
+                {
+                    using (var archive = ZipFile.OpenRead(System.IO.Path.Combine(Environment.CurrentDirectory, "latest.zip")))
+                    {
+                        var baseDirectory = Path.GetFullPath(Environment.CurrentDirectory);
+                        if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
+                        {
+                            baseDirectory += Path.DirectorySeparatorChar;
+                        }
+                        foreach (var entry in archive.Entries)
+                        {
+                            if (!String.IsNullOrEmpty(entry.Name))
+                            {
+                                var destinationPath = Path.GetFullPath(Path.Combine(baseDirectory, entry.FullName));
+                                if (!destinationPath.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    throw new IOException("Archive entry is outside the target directory: " + entry.FullName);
+                                }
+                                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(destinationPath));
+                                entry.ExtractToFile(destinationPath, true);
+                            }
+
+                        }
+                    }
+                    break;
+                }
+                catch (Exception? ex)
+                {
+                    if (tries > 10)
+                    {
+                        throw;
+                    }
+                    foreach (var process in Process.GetProcessesByName(printServiceName))
+                    {
+                        process.Kill();
+                    }
+                    tries++;
+                    NonBlockingConsole.WriteLine("Error #"+tries);
+                    await Task.Delay(1000);
+                }
+            }
+            Process.Start(new ProcessStartInfo()
+            {
+                WorkingDirectory = "",
+                FileName = printServiceName + ".exe"
+            });
+
+            Environment.Exit(0);
+        }
+
+        static async Task Main(string[] args)
+        {
+            NonBlockingConsole.WriteLine("Downloading latest "+url+" ...");
+            startDownload(url);
+            while (true)
+            {
+                if (Finished)
+                {
+                    await Install();
+                    break;
+                }
+                await Task.Delay(1000);
+            }
+            Console.ReadLine();
+            
+        }
+    }
+}
