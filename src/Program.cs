@@ -140,6 +140,7 @@ namespace CallaVia.PrintService.Installer
 
         static async Task Main(string[] args)
         {
+            if (args.Length > 0) { url = args[0]; }
             NonBlockingConsole.WriteLine("Downloading latest "+url+" ...");
             startDownload(url);
             while (true)
