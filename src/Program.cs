@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -52,11 +53,13 @@ namespace CallaVia.PrintService.Installer
         {
             using (var client = new WebClient()) {
                 client.DownloadProgressChanged += client_DownloadProgressChanged;
+                client.DownloadFileCompleted += client_DownloadFileCompleted;
                 client.DownloadFileAsync(new Uri(url), "latest.zip");
             }
         }
         private static DateTime now = DateTime.Now.AddSeconds(-10);
         private static Boolean Finished = false;
+        private static Exception? DownloadError = null;
 
         private static void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
@@ -75,6 +78,12 @@ namespace CallaVia.PrintService.Installer
             if (percentage >= 100) {
                 Finished = true;
             }
+        }
+
+        private static void client_DownloadFileCompleted(object? sender, AsyncCompletedEventArgs e)
+        {
+            DownloadError = e.Error;
+            Finished = true;
         }
 
         private static async Task Install()
@@ -147,6 +156,7 @@ namespace CallaVia.PrintService.Installer
             {
                 if (Finished)
                 {
+                    if (DownloadError != null) { throw DownloadError; }
                     await Install();
                     break;
                 }

@@ -51,13 +51,15 @@ namespace CallaVia.PrintService.Installer.Tests
             }
         }
 
-        [Fact]
-        public void EntryOutsideTheFolderIsRefused()
+        [Theory]
+        [InlineData(200)]
+        [InlineData(404)]
+        public void EntryOutsideTheFolderOrFailedDownloadExitsNonZero(int status)
         {
             var root = Directory.CreateTempSubdirectory().FullName;
             var install = Directory.CreateDirectory(Path.Combine(root, "install")).FullName;
 
-            var code = Install(install, zip => Write(zip, "../outside.txt", "outside"));
+            var code = Install(install, zip => Write(zip, "../outside.txt", "outside"), status);
 
             Assert.NotEqual(0, code);
             Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
@@ -81,8 +83,8 @@ namespace CallaVia.PrintService.Installer.Tests
             return File.Exists(log) ? File.ReadAllLines(log).Select(line => int.Parse(line.Split(' ')[0])).ToArray() : new int[0];
         }
 
-        // Serves the archive once, with its length, and runs the built installer against it in the install folder.
-        private static int Install(string install, Action<ZipArchive> fill)
+        // Serves the archive once, with its length and the given status, and runs the built installer against it in the install folder.
+        private static int Install(string install, Action<ZipArchive> fill, int status = 200)
         {
             var data = new MemoryStream();
             using (var zip = new ZipArchive(data, ZipArchiveMode.Create, true))
@@ -100,6 +102,7 @@ namespace CallaVia.PrintService.Installer.Tests
                 Task.Run(() =>
                 {
                     var context = server.GetContext();
+                    context.Response.StatusCode = status;
                     context.Response.ContentLength64 = data.Length;
                     context.Response.OutputStream.Write(data.ToArray());
                     context.Response.Close();
