@@ -99,7 +99,7 @@ namespace CallaVia.PrintService.Installer
             {
                 try
                 {
-                    using (var archive = ZipFile.OpenRead(System.IO.Path.Combine(Environment.CurrentDirectory, "latest.zip")))
+                    using (var archive = ZipFile.OpenRead(Path.Combine(Environment.CurrentDirectory, "latest.zip")))
                     {
                         var baseDirectory = Path.GetFullPath(Environment.CurrentDirectory);
                         if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
@@ -115,7 +115,7 @@ namespace CallaVia.PrintService.Installer
                                 {
                                     throw new IOException("Archive entry is outside the target directory: " + entry.FullName);
                                 }
-                                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(destinationPath));
+                                Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
                                 entry.ExtractToFile(destinationPath, true);
                             }
 
