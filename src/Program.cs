@@ -63,8 +63,8 @@ namespace CallaVia.PrintService.Installer
 
         private static void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double bytesIn = double.Parse(e.BytesReceived.ToString());
-            double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            double bytesIn = e.BytesReceived;
+            double totalBytes = e.TotalBytesToReceive;
             double percentage = (bytesIn / totalBytes) * 100;
 
             if (DateTime.Now > now.AddMilliseconds(2000)) {
