@@ -57,7 +57,7 @@ namespace CallaVia.PrintService.Installer
                 client.DownloadFileAsync(new Uri(url), "latest.zip");
             }
         }
-        private static DateTime now = DateTime.Now.AddSeconds(-10);
+        private static DateTime lastProgressShown = DateTime.Now.AddSeconds(-10);
         private static Boolean Finished = false;
         private static Exception? DownloadError = null;
 
@@ -67,11 +67,11 @@ namespace CallaVia.PrintService.Installer
             double totalBytes = e.TotalBytesToReceive;
             double percentage = (bytesIn / totalBytes) * 100;
 
-            if (DateTime.Now > now.AddMilliseconds(2000)) {
+            if (DateTime.Now > lastProgressShown.AddMilliseconds(2000)) {
 
                 NonBlockingConsole.Clear();
                 NonBlockingConsole.WriteLine("Downloading latest " + url +" ... " + Math.Round(percentage, 2) + "%");
-                now = DateTime.Now;
+                lastProgressShown = DateTime.Now;
 
             }
 
