@@ -123,7 +123,7 @@ namespace CallaVia.PrintService.Installer
                     }
                     break;
                 }
-                catch (Exception? ex)
+                catch (Exception)
                 {
                     if (tries > 10)
                     {
